@@ -1,0 +1,425 @@
+using System;
+using System.ComponentModel;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.Text;
+
+using Bramezo.Trip.Ado;
+using Bramezo.Trip.Sqlengine.Api;
+
+// SQL command execution.
+namespace Bramezo.Trip.Ado.Sql
+{
+	public sealed class TripSqlCommand : DbCommand
+	{
+		private bool				m_bDesignVisible;
+		private string				m_strCmdText;
+		private string				m_strPreparedCmd = "";
+		private TripSqlConnection	m_connection = null;
+		private TripSqlTransaction	m_txn = null;
+		private	TripSqlParameterCollection	m_parameters = new TripSqlParameterCollection();
+		private	UpdateRowSource		m_updatedRowSource;
+
+		#region Public Methods
+
+		public TripSqlCommand()
+		{
+			m_strCmdText = "";
+			m_strPreparedCmd = "";
+			m_connection = null;
+			m_txn = null;
+			m_bDesignVisible = true;
+		}
+
+		public TripSqlCommand(string cmdText)
+		{
+			m_strCmdText = cmdText;
+			m_strPreparedCmd = "";
+			m_connection = null;
+			m_txn = null;
+			m_bDesignVisible = true;
+		}
+
+		public TripSqlCommand(string cmdText, TripSqlConnection connection)
+		{
+			m_strCmdText = cmdText;
+			m_strPreparedCmd = "";
+			m_connection = connection;
+			m_txn = null;
+			m_bDesignVisible = true;
+		}
+
+		public TripSqlCommand(string cmdText, TripSqlConnection connection, TripSqlTransaction txn)
+		{
+			m_strCmdText = cmdText;
+			m_connection = connection;
+			m_txn = txn;
+			m_bDesignVisible = true;
+		}
+
+		public override void Cancel() 
+		{
+			throw new NotSupportedException();
+		}
+
+		#endregion
+
+		#region DbCommand Members
+
+		[Editor("Microsoft.VSDesigner.Data.SQL.Design.SqlCommandTextEditor, Microsoft.VSDesigner, Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
+		[DefaultValue("")]
+		[RefreshProperties(System.ComponentModel.RefreshProperties.All)]
+		public override string CommandText 
+		{
+			get {
+				return m_strCmdText;
+			}
+
+			set {
+				m_strCmdText = value;
+			}
+		}
+
+		[DefaultValue(60)]
+		public override int CommandTimeout 
+		{
+			get {
+				return m_connection.ConnectionTimeout;			
+			}
+			set {
+			}
+		}
+
+		[RefreshProperties(RefreshProperties.All)]
+		[DefaultValue(CommandType.Text)]
+		public override CommandType CommandType 
+		{
+			get {
+				return CommandType.Text;
+			}
+			set {
+				if (value != CommandType.Text)
+					throw new NotSupportedException();
+			}
+		}
+
+		protected override DbParameter CreateDbParameter() 
+		{
+			return (DbParameter)new TripSqlParameter();
+		}
+
+		[Editor("Microsoft.VSDesigner.Data.Design.DbConnectionEditor, Microsoft.VSDesigner, Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
+		[DefaultValue(null)]
+		public TripSqlConnection Connection
+		{
+			get {
+				return m_connection;
+			}
+			set {
+			    if (value != null)
+				{
+					if (value != null) {
+						m_connection = value;
+					}
+					else {
+						throw new TripAdoException("Invalid DbConnection implementation for TripSqlCommand: " +
+							value.GetType().FullName);
+					}
+				}
+				else {
+					m_connection = null;
+				}
+			}
+		}
+
+		protected override DbConnection DbConnection 
+		{
+			get {
+				return this.Connection;
+			}
+			set {
+				this.Connection = (TripSqlConnection)value;
+			}
+		}
+
+		[DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
+		public TripSqlParameterCollection Parameters 
+		{
+			get {
+				return m_parameters;
+			}
+		}
+
+		protected override DbParameterCollection DbParameterCollection 
+		{
+			get {
+				return m_parameters;
+			}
+		}
+
+		protected override DbTransaction DbTransaction 
+		{
+			get {
+				return m_txn;
+			}
+			set {
+			    if (value != null && value is TripSqlTransaction) {
+					m_txn = (TripSqlTransaction)value;
+				}
+				else {
+					m_txn = null;
+				}
+			}
+		}
+
+		[Browsable(false)]
+		[DesignOnly(true)]
+		[DefaultValue(true)]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		public override bool DesignTimeVisible 
+		{
+			get {
+				return m_bDesignVisible;
+			}
+			set {
+				m_bDesignVisible = value;
+			}
+		}
+
+		protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) 
+		{	
+			if (m_connection == null || m_connection.State != ConnectionState.Open)
+				throw new InvalidOperationException("Connection must valid and open");
+
+			if (m_parameters.Count > 0) 
+			{
+				DoPrepare();
+			}
+
+			string sqlToExecute = m_strPreparedCmd.Length > 0 ? m_strPreparedCmd : m_strCmdText;
+
+			TripSqlResult res = m_connection.Api.ExecSQL(sqlToExecute, m_connection.GetBlockSize(), 1);
+			if (res.Succeeded) {
+				ResultParser	rp = new ResultParser(m_connection, sqlToExecute, res, behavior);
+				return new TripSqlDataReader(rp.ResultSet, m_connection,
+					behavior == CommandBehavior.CloseConnection ? true : false);
+			}
+			else {
+				throw new TripAdoException(res.ReturnMsg);
+			}
+		}
+		
+		public override int ExecuteNonQuery() 
+		{
+			int iRows = 0;
+
+			if (m_connection == null || m_connection.State != ConnectionState.Open)
+				throw new InvalidOperationException("Connection must valid and open");
+
+			if (m_parameters.Count > 0) 
+			{
+				DoPrepare();
+			}
+
+			string sqlToExecute = m_strPreparedCmd.Length > 0 ? m_strPreparedCmd : m_strCmdText;
+
+			TripSqlResult res = m_connection.Api.ExecSQL(sqlToExecute);
+			if (res.Succeeded) 
+			{
+				ResultParser rp = new ResultParser(m_connection, sqlToExecute, res, CommandBehavior.Default);
+				if (rp.ResultType == ResultParser.EResultType.RST_RESULTSET)
+				{
+					if (rp.ResultSet.RowCount > 0)
+					{
+						if (int.TryParse(rp.ResultSet[0, 0].ToString(), out iRows) == false)
+							iRows = 0;
+					}
+				}
+			}
+			else 
+			{
+				throw new TripAdoException(res.ReturnMsg);
+			}
+
+			return iRows;
+		}
+
+		public override object ExecuteScalar() 
+		{
+			object o = null;
+
+			if (m_connection == null || m_connection.State != ConnectionState.Open)
+				throw new InvalidOperationException("Connection must valid and open");
+
+			if (m_parameters.Count > 0) 
+			{
+				DoPrepare();
+			}
+
+			string sqlToExecute = m_strPreparedCmd.Length > 0 ? m_strPreparedCmd : m_strCmdText;
+
+			TripSqlResult res = m_connection.Api.ExecSQL(sqlToExecute);
+			if (res.Succeeded) 
+			{
+				ResultParser rp = new ResultParser(m_connection, sqlToExecute, res, CommandBehavior.Default);
+				if (rp.ResultSet.RowCount > 0)
+					o = rp.ResultSet[0, 0];
+
+				if (o != null && o is FetchKey)
+				{
+					o = ((FetchKey)o).GetValue(m_connection);
+				}
+			}
+			else 
+			{
+				throw new TripAdoException(res.ReturnMsg);
+			}
+
+			return o;
+		}
+
+		public override void Prepare() 
+		{
+			// not supported
+		}
+
+		[DefaultValue(UpdateRowSource.None)]
+		public override UpdateRowSource UpdatedRowSource 
+		{
+			get {
+				return m_updatedRowSource;
+			}
+			set {
+				m_updatedRowSource = value;
+			}
+		}
+		#endregion
+
+		#region Private helper methods
+
+		private static string EscapeLiteral(string value)
+		{
+			return value.Replace("'", "''");
+		}
+
+		private static string NumericOrLiteral(string value)
+		{
+			double d;
+			if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
+				return value;
+			return string.Format("'{0}'", EscapeLiteral(value));
+		}
+ 
+		private void ParamReplace(System.Text.StringBuilder sb, string replaceThis, DbType dbType, int index, object replacement)
+		{
+			string str;
+
+			if (replacement == null || replacement is DBNull)
+			{
+				str = "NULL";
+			}
+			else 
+			{
+				if (dbType == DbType.AnsiString ||
+					dbType == DbType.AnsiStringFixedLength ||
+					dbType == DbType.String ||
+					dbType == DbType.StringFixedLength)
+				{
+					if (replacement is string)
+						str = string.Format("'{0}'", EscapeLiteral((string)replacement));
+					else
+						str = string.Format("'{0}'", EscapeLiteral(replacement.ToString()));
+				}
+				else if (dbType == DbType.Date)
+				{
+					// In Trip, one can use, for example, TO_DATE function to
+					// represent a day (with or without specific time value),  
+					// in string form of the date. For this reason, Statement
+					// should not name parameter names same as data type names,
+					// such as DATE, TIME, etc. else there will be interpretation
+					// problem.
+					if (replacement is DateTime)
+						str = string.Format("'{0}'", ((DateTime)replacement).ToShortDateString());
+					else if (replacement is string)
+						str = string.Format("'{0}'", EscapeLiteral((string)replacement));
+					else
+						str = string.Format("'{0}'", EscapeLiteral(replacement.ToString()));
+				}
+				else if (dbType == DbType.Time)
+				{
+					// In Trip, one can use, for example, TO_TIME function to
+					// represent a day (with or without specific time value),  
+					// in string form of the date. For this reason, Statement
+					// should not name parameter names same as data type names,
+					// such as DATE, TIME, etc. else there will be interpretation
+					// problem.
+					if (replacement is DateTime)
+						str = string.Format("'{0}'", ((DateTime)replacement).ToLongTimeString());
+					else if (replacement is string)
+						str = string.Format("'{0}'", EscapeLiteral((string)replacement));
+					else
+						str = string.Format("'{0}'", EscapeLiteral(replacement.ToString()));
+				}
+				else if (dbType == DbType.Guid)
+				{
+					if (replacement is Guid)
+						str = string.Format("'{0}'", ((Guid)replacement).ToString());
+					else if (replacement is string)
+						str = string.Format("'{0}'", EscapeLiteral((string)replacement));
+					else
+						str = string.Format("'{0}'", EscapeLiteral(replacement.ToString()));
+				}
+				else
+				{
+					if (replacement is string)
+						str = NumericOrLiteral((string)replacement);
+					else if (replacement is ValueType)
+						str = replacement.ToString();
+					else
+						str = NumericOrLiteral(replacement.ToString());
+				}
+			}
+
+			sb.Replace(replaceThis, str, index, replaceThis.Length);
+		}
+		
+		private void DoPrepare() 
+		{
+			StringBuilder sb = new System.Text.StringBuilder();
+			sb.Append(m_strCmdText);
+
+			foreach (TripSqlParameter param in m_parameters) 
+			{
+				if (param.Direction == ParameterDirection.Input ||
+					param.Direction == ParameterDirection.InputOutput)
+				{
+					string pname;
+
+					if (param.ParameterName.StartsWith("@"))
+						pname = param.ParameterName;
+					else
+						pname = string.Format("@{0}", param.ParameterName); 
+
+					string csq = sb.ToString();
+
+					int index = -1;
+					if ((index = csq.IndexOf(pname)) >= 0) 
+					{
+						ParamReplace(sb, pname, param.DbType, index, param.Value);
+					}
+					else if ((index = csq.IndexOf('?')) >= 0) 
+					{
+						ParamReplace(sb, "?", param.DbType, index, param.Value);
+					}
+					else 
+					{
+						throw new TripAdoException("Parameter markers not found for all parameters (param=" + pname + ", cmd=" + csq + ")");
+					}
+				}
+			}//foreach
+			m_strPreparedCmd = sb.ToString();
+		}
+		#endregion
+	}
+}
