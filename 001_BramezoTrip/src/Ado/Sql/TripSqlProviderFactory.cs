@@ -4,33 +4,35 @@ using Bramezo.Trip.Ado;
 
 namespace Bramezo.Trip.Ado.Sql {
 	public sealed class TripSqlProviderFactory : DbProviderFactory	{
+		public static readonly TripSqlProviderFactory Instance = new TripSqlProviderFactory();
+
 		#region DbProviderFactory Members
-		public TripSqlCommand CreateCommand() 
+		public override DbCommand CreateCommand() 
 		{
 			return new TripSqlCommand();
 		}
 
-		public TripSqlDataAdapter CreateDataAdapter()
+		public override DbDataAdapter CreateDataAdapter()
 		{
 			return new TripSqlDataAdapter();
 		}
 		
-		public TripSqlConnection CreateConnection() 
+		public override DbConnection CreateConnection() 
 		{
 			return new TripSqlConnection();
 		}
 
-		public TripSqlParameter CreateParameter()
+		public override DbParameter CreateParameter()
 		{
 			return new TripSqlParameter();
 		}
 		
-		public TripSqlCommandBuilder CreateCommandBuilder() 
+		public override DbCommandBuilder CreateCommandBuilder() 
 		{
 			return new TripSqlCommandBuilder();
 		}
 		
-		public TripSqlConnectionStringBuilder CreateConnectionStringBuilder() 
+		public override DbConnectionStringBuilder CreateConnectionStringBuilder() 
 		{
 			return new TripSqlConnectionStringBuilder();
 		}
