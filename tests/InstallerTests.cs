@@ -134,7 +134,8 @@ namespace BramezoTrip.Tests
 		public void InstallWithoutTripSystemReservesThePctdbsPort()
 		{
 			Dialogs("OK", () => Actions().Install(new Hashtable()));
-			Assert.Contains("pctdbs          23457/tcp", File.ReadAllText(m_services));
+			Dialogs("OK", () => Actions().Install(new Hashtable()));
+			Assert.Equal(new[] { "echo 7/tcp", "pctdbs          23457/tcp                           #TRIP client access" }, File.ReadAllLines(m_services));
 		}
 
 		[Fact]

@@ -81,9 +81,6 @@ namespace Bramezo.Trip.Ado.Sql
 
 		public override void Open()
 		{
-			if (m_state == ConnectionState.Open)
-				throw new InvalidOperationException("The connection is already open.");
-
 			m_toolkit = new Toolkit();
 			int status = m_toolkit.TdbStartTrip(m_settings.DataSource, m_settings.Port, m_settings.UserID,
 				m_settings.Password, (ECCLLanguage)m_settings.Language, m_settings.IniFile,

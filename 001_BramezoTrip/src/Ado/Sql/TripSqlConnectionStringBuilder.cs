@@ -22,7 +22,6 @@ namespace Bramezo.Trip.Ado.Sql
 		public string DataSource
 		{
 			get { return GetString("Data Source", ""); }
-			set { this["Data Source"] = value; }
 		}
 
 		/// <summary>
@@ -31,19 +30,16 @@ namespace Bramezo.Trip.Ado.Sql
 		public int Port
 		{
 			get { return GetInt("Port", 0); }
-			set { this["Port"] = value; }
 		}
 
 		public string UserID
 		{
 			get { return GetString("User ID", ""); }
-			set { this["User ID"] = value; }
 		}
 
 		public string Password
 		{
 			get { return GetString("Password", ""); }
-			set { this["Password"] = value; }
 		}
 
 		/// <summary>
@@ -52,13 +48,11 @@ namespace Bramezo.Trip.Ado.Sql
 		public int Language
 		{
 			get { return GetInt("Language", 0); }
-			set { this["Language"] = value; }
 		}
 
 		public string IniFile
 		{
 			get { return GetString("Ini File", ""); }
-			set { this["Ini File"] = value; }
 		}
 
 		/// <summary>
@@ -67,13 +61,11 @@ namespace Bramezo.Trip.Ado.Sql
 		public int Timeout
 		{
 			get { return GetInt("Timeout", 60); }
-			set { this["Timeout"] = value; }
 		}
 
 		public bool Unicode
 		{
 			get { return ContainsKey("Unicode") && TripAdoConvert.ToBoolean(this["Unicode"]); }
-			set { this["Unicode"] = value; }
 		}
 
 		/// <summary>
@@ -82,7 +74,6 @@ namespace Bramezo.Trip.Ado.Sql
 		public int BlockSize
 		{
 			get { return GetInt("Block Size", 100); }
-			set { this["Block Size"] = value; }
 		}
 
 		private string GetString(string key, string defaultValue)
