@@ -314,8 +314,10 @@ namespace TbAgent
 			string t = (declared ?? "").ToUpperInvariant();
 			if (t.Length == 0)
 				return valueType == typeof(long) ? "INTEGER" : valueType == typeof(double) ? "NUMERIC" : "VARCHAR";
-			if (t.StartsWith("LONG VARCHAR") || t.StartsWith("LONG VARBINARY"))
-				return t.StartsWith("LONG VARCHAR") ? "LONG VARCHAR" : "LONG VARBINARY";
+			if (t.StartsWith("LONG VARCHAR"))
+				return "LONG VARCHAR";
+			if (t.StartsWith("LONG VARBINARY"))
+				return "LONG VARBINARY";
 			if (t.Contains("INT"))
 				return "INTEGER";
 			if (t.StartsWith("NUMERIC") || t.StartsWith("REAL") || t.StartsWith("FLOAT") || t.StartsWith("DOUBLE") || t.StartsWith("DECIMAL"))
