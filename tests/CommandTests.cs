@@ -2,8 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
+using System.Text;
+using System.Threading;
 using Bramezo.Trip.Ado;
 using Bramezo.Trip.Ado.Sql;
+using Bramezo.Trip.Net;
+using Bramezo.Trip.Sqlengine.Api;
 using Xunit;
 
 namespace BramezoTrip.Tests
@@ -72,6 +77,20 @@ namespace BramezoTrip.Tests
 				Assert.Equal("real", reader.GetValue(3));
 			}
 
+			// A value that holds markers stays one value, and @id is not found inside @id2.
+			TripSqlCommand nested = new TripSqlCommand("SELECT @id2, @id, ?", m_conn);
+			nested.Parameters.Add(new TripSqlParameter("id", "x @id2 ?"));
+			nested.Parameters.Add(new TripSqlParameter("id2", "y"));
+			nested.Parameters.Add(new TripSqlParameter("last", "z"));
+			using (DbDataReader reader = nested.ExecuteReader())
+			{
+				Assert.True(reader.Read());
+				Assert.Equal(new object[] { "y", "x @id2 ?", "z" }, new object[] { reader.GetValue(0), reader.GetValue(1), reader.GetValue(2) });
+			}
+			nested.CommandText = "SELECT 'new'";
+			nested.Parameters.Clear();
+			Assert.Equal("new", nested.ExecuteScalar());
+
 			TripSqlCommand missing = new TripSqlCommand("SELECT 1", m_conn);
 			missing.Parameters.Add(new TripSqlParameter("id", (object)1));
 			TripAdoException ex = Assert.Throws<TripAdoException>(() => missing.ExecuteNonQuery());
@@ -79,10 +98,70 @@ namespace BramezoTrip.Tests
 		}
 
 		[Fact]
+		public void ParameterValuesTakeTheSessionsFormsWhateverTheCulture()
+		{
+			string t = Agent.Table(m_conn, "bin LONG VARBINARY");
+			TripSqlCommand insert = new TripSqlCommand("INSERT INTO " + t + " VALUES (@bin)", m_conn);
+			insert.Parameters.Add(new TripSqlParameter("bin", new byte[] { 0, 255 }));
+			insert.ExecuteNonQuery();
+			Assert.Equal(new byte[] { 0, 255 }, new TripSqlCommand("SELECT bin FROM " + t, m_conn).ExecuteScalar());
+
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				DateTime when = new DateTime(2001, 2, 3, 4, 5, 6);
+				TripSqlCommand cmd = new TripSqlCommand("SELECT @d, @dt, @t, @f, @b", m_conn);
+				TripSqlParameter date = new TripSqlParameter("d", (object)when), time = new TripSqlParameter("t", (object)when);
+				date.DbType = DbType.Date;
+				time.DbType = DbType.Time;
+				cmd.Parameters.Add(date);
+				cmd.Parameters.Add(new TripSqlParameter("dt", DbType.DateTime) { Value = when });
+				cmd.Parameters.Add(time);
+				cmd.Parameters.Add(new TripSqlParameter("f", (object)2.5));
+				cmd.Parameters.Add(new TripSqlParameter("b", DbType.Boolean) { Value = true });
+				using (DbDataReader reader = cmd.ExecuteReader())
+				{
+					Assert.True(reader.Read());
+					Assert.Equal(new object[] { "2001-02-03", "2001-02-03 04:05:06", "04:05:06", 2.5, 1 },
+						new object[] { reader.GetValue(0), reader.GetValue(1), reader.GetValue(2), reader.GetValue(3), reader.GetValue(4) });
+				}
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
+		public void TheParserDecodesBase64CellsAndTypesAResultItStopsReadingEarly()
+		{
+			string xml = "<ResultSet><ResultSetMetaData columnCount='2' rowCount='1'>"
+				+ "<ColumnMetaData ID='1' columnName='TXT' columnType='LONG VARCHAR'/><ColumnMetaData ID='2' columnName='BIN' columnType='LONG VARBINARY'/>"
+				+ "</ResultSetMetaData><ResultSetData><Row rowNumber='1'>"
+				+ "<Column ID='1' encoding='base64'><P>" + Convert.ToBase64String(m_conn.GetEncoding().GetBytes("ça va")) + "</P></Column>"
+				+ "<Column ID='2' encoding='base64'><P>AP8Q</P></Column></Row></ResultSetData></ResultSet>";
+			FilterData fd = new FilterData();
+			fd.buffer = Encoding.UTF8.GetBytes(xml);
+			fd.buffer_length = fd.buffer.Length;
+			TripSqlResultSet rs = new ResultParser(m_conn, "SELECT", TripSqlResult.CreateInstance(new Toolkit(), fd), CommandBehavior.Default).ResultSet;
+			Assert.Equal("ça va", rs[0, 0]);
+			Assert.Equal(new byte[] { 0, 255, 16 }, rs[0, 1]);
+
+			foreach (CommandBehavior behavior in new[] { CommandBehavior.SchemaOnly, CommandBehavior.SingleRow })
+				Assert.Equal(ResultParser.EResultType.RST_RESULTSET, new ResultParser(m_conn, "SELECT 1", m_conn.Api.ExecSQL("SELECT 1"), behavior).ResultType);
+		}
+
+		[Fact]
 		public void BadSqlFailsWithTheEnginesMessage()
 		{
 			TripAdoException ex = Assert.Throws<TripAdoException>(() => Agent.Run(m_conn, "SELEKT 1"));
 			Assert.Contains("syntax error", ex.Message);
+
+			// A table description is asked of the agent, whose refusal comes back.
+			TripSqlResult desc = m_conn.Api.GetTableDescription("person");
+			Assert.False(desc.Succeeded);
+			Assert.Contains("sqlgettabledesc", desc.ReturnMsg);
 		}
 
 		[Fact]

@@ -26,7 +26,7 @@ namespace Bramezo.Trip.Net {
 		}
 	}
 
-	// Turns DATE and TIME text of the session into DateTime values.
+	// Turns DATE and TIME text of the session into DateTime values, and back.
 	internal class TripDateForm
 	{
 		private string[] m_patterns;
@@ -39,6 +39,12 @@ namespace Bramezo.Trip.Net {
 		public DateTime ToDateTime(string text)
 		{
 			return DateTime.ParseExact(text.Trim(), m_patterns, CultureInfo.InvariantCulture, DateTimeStyles.NoCurrentDateDefault);
+		}
+
+		// The session's text of a value: pattern 0 is the date, 1 date and time, 2 the time.
+		public string ToText(DateTime value, int pattern)
+		{
+			return value.ToString(m_patterns[pattern], CultureInfo.InvariantCulture);
 		}
 	}
 }

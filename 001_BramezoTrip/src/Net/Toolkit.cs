@@ -215,6 +215,7 @@ namespace Bramezo.Trip.Net {
 
 				// clean up cached symbols
 				m_symbols = new System.Collections.Hashtable();
+				m_strTRIPVersion = "";
 
 				ini_file = (iniFile == null ? "" : iniFile);
 				sm_version = "2.3-0230";

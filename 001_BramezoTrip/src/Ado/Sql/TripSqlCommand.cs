@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using Bramezo.Trip.Ado;
 using Bramezo.Trip.Sqlengine.Api;
@@ -197,13 +198,13 @@ namespace Bramezo.Trip.Ado.Sql
 				DoPrepare();
 			}
 
-			string sqlToExecute = m_strPreparedCmd.Length > 0 ? m_strPreparedCmd : m_strCmdText;
+			string sqlToExecute = m_parameters.Count > 0 ? m_strPreparedCmd : m_strCmdText;
 
 			TripSqlResult res = m_connection.Api.ExecSQL(sqlToExecute, m_connection.GetBlockSize(), 1);
 			if (res.Succeeded) {
 				ResultParser	rp = new ResultParser(m_connection, sqlToExecute, res, behavior);
 				return new TripSqlDataReader(rp.ResultSet, m_connection,
-					behavior == CommandBehavior.CloseConnection ? true : false);
+					(behavior & CommandBehavior.CloseConnection) != 0);
 			}
 			else {
 				throw new TripAdoException(res.ReturnMsg);
@@ -222,7 +223,7 @@ namespace Bramezo.Trip.Ado.Sql
 				DoPrepare();
 			}
 
-			string sqlToExecute = m_strPreparedCmd.Length > 0 ? m_strPreparedCmd : m_strCmdText;
+			string sqlToExecute = m_parameters.Count > 0 ? m_strPreparedCmd : m_strCmdText;
 
 			TripSqlResult res = m_connection.Api.ExecSQL(sqlToExecute);
 			if (res.Succeeded) 
@@ -257,7 +258,7 @@ namespace Bramezo.Trip.Ado.Sql
 				DoPrepare();
 			}
 
-			string sqlToExecute = m_strPreparedCmd.Length > 0 ? m_strPreparedCmd : m_strCmdText;
+			string sqlToExecute = m_parameters.Count > 0 ? m_strPreparedCmd : m_strCmdText;
 
 			TripSqlResult res = m_connection.Api.ExecSQL(sqlToExecute);
 			if (res.Succeeded) 
@@ -311,7 +312,7 @@ namespace Bramezo.Trip.Ado.Sql
 			return string.Format("'{0}'", EscapeLiteral(value));
 		}
  
-		private void ParamReplace(System.Text.StringBuilder sb, string replaceThis, DbType dbType, int index, object replacement)
+		private void ParamReplace(System.Text.StringBuilder sb, System.Text.StringBuilder mask, string replaceThis, DbType dbType, int index, object replacement)
 		{
 			string str;
 
@@ -340,7 +341,7 @@ namespace Bramezo.Trip.Ado.Sql
 					// such as DATE, TIME, etc. else there will be interpretation
 					// problem.
 					if (replacement is DateTime)
-						str = string.Format("'{0}'", ((DateTime)replacement).ToShortDateString());
+						str = string.Format("'{0}'", m_connection.GetDateForm().ToText((DateTime)replacement, 0));
 					else if (replacement is string)
 						str = string.Format("'{0}'", EscapeLiteral((string)replacement));
 					else
@@ -355,7 +356,7 @@ namespace Bramezo.Trip.Ado.Sql
 					// such as DATE, TIME, etc. else there will be interpretation
 					// problem.
 					if (replacement is DateTime)
-						str = string.Format("'{0}'", ((DateTime)replacement).ToLongTimeString());
+						str = string.Format("'{0}'", m_connection.GetDateForm().ToText((DateTime)replacement, 2));
 					else if (replacement is string)
 						str = string.Format("'{0}'", EscapeLiteral((string)replacement));
 					else
@@ -370,24 +371,35 @@ namespace Bramezo.Trip.Ado.Sql
 					else
 						str = string.Format("'{0}'", EscapeLiteral(replacement.ToString()));
 				}
+				else if (dbType == DbType.Binary && replacement is byte[])
+				{
+					str = string.Format("X'{0}'", BitConverter.ToString((byte[])replacement).Replace("-", ""));
+				}
 				else
 				{
 					if (replacement is string)
 						str = NumericOrLiteral((string)replacement);
+					else if (replacement is DateTime)
+						str = string.Format("'{0}'", m_connection.GetDateForm().ToText((DateTime)replacement, 1));
+					else if (replacement is bool)
+						str = (bool)replacement ? "1" : "0";
 					else if (replacement is ValueType)
-						str = replacement.ToString();
+						str = Convert.ToString(replacement, CultureInfo.InvariantCulture);
 					else
 						str = NumericOrLiteral(replacement.ToString());
 				}
 			}
 
 			sb.Replace(replaceThis, str, index, replaceThis.Length);
+			// The value is blanked out in the mask, so later markers are never looked for inside it.
+			mask.Replace(replaceThis, new string('\0', str.Length), index, replaceThis.Length);
 		}
 		
 		private void DoPrepare() 
 		{
 			StringBuilder sb = new System.Text.StringBuilder();
 			sb.Append(m_strCmdText);
+			StringBuilder mask = new StringBuilder(m_strCmdText);
 
 			foreach (TripSqlParameter param in m_parameters) 
 			{
@@ -401,20 +413,22 @@ namespace Bramezo.Trip.Ado.Sql
 					else
 						pname = string.Format("@{0}", param.ParameterName); 
 
-					string csq = sb.ToString();
+					string csq = mask.ToString();
+					// A marker ends where the name ends, so @id is not found inside @id2.
+					Match marker = Regex.Match(csq, Regex.Escape(pname) + @"(?!\w)");
 
 					int index = -1;
-					if ((index = csq.IndexOf(pname)) >= 0) 
+					if (marker.Success) 
 					{
-						ParamReplace(sb, pname, param.DbType, index, param.Value);
+						ParamReplace(sb, mask, pname, param.DbType, marker.Index, param.Value);
 					}
 					else if ((index = csq.IndexOf('?')) >= 0) 
 					{
-						ParamReplace(sb, "?", param.DbType, index, param.Value);
+						ParamReplace(sb, mask, "?", param.DbType, index, param.Value);
 					}
 					else 
 					{
-						throw new TripAdoException("Parameter markers not found for all parameters (param=" + pname + ", cmd=" + csq + ")");
+						throw new TripAdoException("Parameter markers not found for all parameters (param=" + pname + ", cmd=" + sb.ToString() + ")");
 					}
 				}
 			}//foreach

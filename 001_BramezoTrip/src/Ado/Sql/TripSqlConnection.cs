@@ -139,6 +139,11 @@ namespace Bramezo.Trip.Ado.Sql
 			get { return m_api; }
 		}
 
+		internal TripDateForm GetDateForm()
+		{
+			return m_toolkit.GetDateForm();
+		}
+
 		internal Encoding GetEncoding()
 		{
 			return m_encoding;

@@ -154,7 +154,7 @@ namespace Bramezo.Trip.Ado.Sql
 
 		/// <summary>
 		/// Accepts a DbType or a plain value; a DbType outside the listed cases, or a value of an
-		/// unlisted type such as Boolean, throws.
+		/// unlisted type such as UInt32, throws. Booleans are sent as the integers 1 and 0.
 		/// </summary>
 		TripSqlType _inferTripType(object value)
 		{
@@ -171,7 +171,12 @@ namespace Bramezo.Trip.Ado.Sql
 					case DbType.Int16:
 					case DbType.UInt16:
 					case DbType.Int32:
+					case DbType.Int64:
+					case DbType.Boolean:
 						return TripSqlType.Int;
+
+					case DbType.DateTime:
+						return TripSqlType.DateTime;
 
 					case DbType.Date:
 						return TripSqlType.Date;
@@ -217,6 +222,7 @@ namespace Bramezo.Trip.Ado.Sql
 				case TypeCode.DBNull:
 					return TripSqlType.Null;
 
+				case TypeCode.Boolean:
 				case TypeCode.SByte:
 				case TypeCode.Byte:
 				case TypeCode.Int16:
@@ -278,6 +284,9 @@ namespace Bramezo.Trip.Ado.Sql
 
 			if (value is System.Guid)
 				return DbType.Guid;
+
+			if (value is byte[])
+				return DbType.Binary;
 
 			switch (Type.GetTypeCode(value.GetType()))
 			{

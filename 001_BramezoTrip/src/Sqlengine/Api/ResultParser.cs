@@ -139,14 +139,14 @@ namespace Bramezo.Trip.Sqlengine.Api {
 							if (!reader.IsEmptyElement)
 								state = EParseState.FSM_IN_FAULT;
 
-							// The attributes are tested in this order and only the first one found
-							// is read.
 							if (reader.HasAttributes) {
 								if ((attrVal = reader.GetAttribute("faultCode")) != null) {
 									iFaultCode = Int32.Parse(attrVal);
-								} else if ((attrVal = reader.GetAttribute("faultSource")) != null) {
+								}
+								if ((attrVal = reader.GetAttribute("faultSource")) != null) {
 									strFaultSource = attrVal;
-								} else if ((attrVal = reader.GetAttribute("faultContext")) != null) {
+								}
+								if ((attrVal = reader.GetAttribute("faultContext")) != null) {
 									strFaultContext = attrVal;
 								}
 							}
@@ -328,23 +328,6 @@ namespace Bramezo.Trip.Sqlengine.Api {
 								m_type = EResultType.RST_RESULTSET;
 								break;
 							case EParseState.FSM_IN_RS_METADATA_COLUMN:
-								// Check if the previous column has to be decoded.
-								if (encoding != null && encoding.Equals("base64")) {
-									object	cell = m_resultSet[curRowNum - 1, curCol - 1];
-									if (cell != null && cell is string) {
-										switch (m_resultSet.GetColumnInfo(curCol - 1).tripSqlType) {
-											case Ado.Sql.TripSqlType.LongVarBinary:
-												cell = System.Convert.FromBase64String((string) cell);
-												break;
-											case Ado.Sql.TripSqlType.LongVarChar:
-												byte[]	bin = System.Convert.FromBase64String((string) cell);
-												cell = new string(m_enc.GetChars(bin));
-												break;
-										}
-										m_resultSet.FillCell(curRowNum - 1, curCol - 1, cell, m_resultSet.GetDataSize(curRowNum -1, curCol - 1), false);
-									}
-								}
-
 								// Remain in the same state or back to the old one.
 								if (reader.Name.Equals("ResultSetMetaData")) {
 									state = EParseState.FSM_IN_RESULTSET;
@@ -354,8 +337,7 @@ namespace Bramezo.Trip.Sqlengine.Api {
 								break;
 							case EParseState.FSM_IN_RS_METADATA:
 								// With SchemaOnly or KeyInfo, reading stops right after the
-								// metadata, so no rows are filled and the result type stays
-								// RST_INVALID, because the closing ResultSet tag is never reached.
+								// metadata, so no rows are filled.
 								if (m_behavior == CommandBehavior.SchemaOnly || m_behavior == CommandBehavior.KeyInfo)
 									stop = true;
 
@@ -375,6 +357,23 @@ namespace Bramezo.Trip.Sqlengine.Api {
 								state = EParseState.FSM_IN_RS_DATA;
 								break;
 							case EParseState.FSM_IN_RS_DATA_ROW_COLUMN:
+								// Check if the previous column has to be decoded.
+								if (encoding != null && encoding.Equals("base64")) {
+									object	cell = m_resultSet[curRowNum - 1, curCol - 1];
+									if (cell != null && cell is string) {
+										switch (m_resultSet.GetColumnInfo(curCol - 1).tripSqlType) {
+											case Ado.Sql.TripSqlType.LongVarBinary:
+												cell = System.Convert.FromBase64String((string) cell);
+												break;
+											case Ado.Sql.TripSqlType.LongVarChar:
+												byte[]	bin = System.Convert.FromBase64String((string) cell);
+												cell = new string(m_enc.GetChars(bin));
+												break;
+										}
+										m_resultSet.FillCell(curRowNum - 1, curCol - 1, cell, m_resultSet.GetDataSize(curRowNum -1, curCol - 1), false);
+									}
+								}
+
 								if (reader.Name.Equals("Row"))
 									state = EParseState.FSM_IN_RS_DATA;
 								else
@@ -415,6 +414,11 @@ namespace Bramezo.Trip.Sqlengine.Api {
 						break;
 				}
 			}
+
+			// Reading stopped early (SchemaOnly, KeyInfo or SingleRow) inside the result set, whose
+			// closing tag is then never reached.
+			if (stop)
+				m_type = EResultType.RST_RESULTSET;
 		}
 	}
 }

@@ -73,9 +73,10 @@ namespace Bramezo.Trip.Sqlengine.Api
 			FilterData fd = new FilterData();
 			fd.filter_arguments = "TABLENAME=" + strTable + "\n" + EOLChar;
 			fd.arg_length = fd.filter_arguments.Length;
-			// No TdbExport call or tdb_options here, unlike the other requests; the result is
-			// built straight from the unsent filter data.
+			fd.tdb_options = 36;
 			fd.filter_name = "sqlgettabledesc";
+
+			m_api.TdbExport(fd);
 
 			return TripSqlResult.CreateInstance(m_api, fd);
 		}
