@@ -172,6 +172,22 @@ namespace BramezoTrip.Tests
 			Assert.Contains("UNINSTALL COMPLETE", log);
 		}
 
+		[Fact]
+		public void ASetMachinePathIsSavedAndEditedFurther()
+		{
+			RegistryKey env = Registry.LocalMachine.CreateSubKey("SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment");
+			env.SetValue("Path", "a");
+			Bramezo.Trip.TripSql.Install.Path path = Bramezo.Trip.TripSql.Install.Path.SystemPath;
+			path.Rollback();
+			path.PATH = "b;c";
+			// Save writes the value, then fails to tell the programs of a desktop that Mono lacks.
+			Record.Exception(() => path.Save());
+			Assert.Equal("b;c", env.GetValue("Path"));
+			path.Add("d");
+			Record.Exception(() => path.Save());
+			Assert.Equal("b;c;d", env.GetValue("Path"));
+		}
+
 		// Mono's Installer does not call OnBeforeInstall and OnBeforeUninstall, so the tests do.
 		class Checks : TripSqlInstallerActions
 		{

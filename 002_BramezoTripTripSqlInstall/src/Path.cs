@@ -31,13 +31,12 @@ namespace Bramezo.Trip.TripSql.Install
         /// </summary>
         private Path(bool sysPath)
         {
-            // The machine key is opened writable, but the user key is opened read-only, so Save on
-            // UserPath fails when it calls SetValue.
+            // Both keys are opened writable, so Save can write the edited PATH back.
             if (sysPath)
                 m_envkey = Registry.LocalMachine.OpenSubKey(
                   "SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment", true);
             else
-                m_envkey = Registry.CurrentUser.OpenSubKey("Environment");
+                m_envkey = Registry.CurrentUser.OpenSubKey("Environment", true);
             // Reads the raw value so entries such as %SystemRoot% stay unexpanded and are written
             // back unchanged; a missing value reads as an empty string.
             m_strPath = (string)m_envkey.GetValue("Path", "", RegistryValueOptions.DoNotExpandEnvironmentNames);
@@ -78,6 +77,8 @@ namespace Bramezo.Trip.TripSql.Install
             set
             {
                 m_strPath = value;
+                m_pathList = new List<String>(m_strPath.Split(';'));
+                m_modified = true;
             }
         }
 

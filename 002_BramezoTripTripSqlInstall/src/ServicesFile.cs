@@ -30,7 +30,7 @@ namespace Bramezo.Trip.TripSql.Install
             bool alreadyexists = false;
             String[] oldlines = File.ReadAllLines(file);
             foreach (String line in oldlines)
-                if (line.TrimStart().StartsWith(servicename))
+                if (line.Trim().Split(' ', '\t')[0] == servicename)
                 {
                     alreadyexists = true;
                     break;

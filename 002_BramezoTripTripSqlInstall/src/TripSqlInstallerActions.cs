@@ -384,15 +384,15 @@ namespace Bramezo.Trip.TripSql.Install
                 {
                     if (savedState.Contains("RELEASECODE"))
                     {
-                        // On 32-bit Windows the value written back is the one read from the
-                        // registry now, not the one in savedState.
+                        // On 32-bit Windows the value in savedState is written back while the
+                        // key is there.
                         release = null;
                         RegistryKey key = null;
                         try
                         {
                             key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Bramezo\\TRIPsql");
                             if (key != null)
-                                release = key.GetValue("RELEASECODE", "").ToString();
+                                release = savedState["RELEASECODE"].ToString();
                         }
                         catch (Exception) { release = null; }
                         finally
