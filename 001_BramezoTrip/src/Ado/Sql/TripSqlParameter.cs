@@ -154,7 +154,7 @@ namespace Bramezo.Trip.Ado.Sql
 
 		/// <summary>
 		/// Accepts a DbType or a plain value; a DbType outside the listed cases, or a value of an
-		/// unlisted type such as UInt32, throws. Booleans are sent as the integers 1 and 0.
+		/// unlisted type such as UInt32, throws. Booleans count as Int.
 		/// </summary>
 		TripSqlType _inferTripType(object value)
 		{
