@@ -99,23 +99,23 @@ namespace Bramezo.Trip.TripSql.Install
         /// </summary>
         private int GetInstalledVersion()
         {
-            int ver32 = 0;
+            int releasecode = 0;
 
-            String strver32 = Win32Registry.GetRegKey32(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", "RELEASECODE");
-            if (strver32 == null)
-                strver32 = Win32Registry.GetRegKey64(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", "RELEASECODE");
+            String release = Win32Registry.GetRegKey32(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", "RELEASECODE");
+            if (release == null)
+                release = Win32Registry.GetRegKey64(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", "RELEASECODE");
 
-            if (strver32 == null)
-                strver32 = Win32Registry.GetRegKey32(Win32RegHive.LocalMachine, "SOFTWARE\\TelraNo\\TRIPsql", "RELEASECODE");
-            if (strver32 == null)
-                strver32 = Win32Registry.GetRegKey64(Win32RegHive.LocalMachine, "SOFTWARE\\TelraNo\\TRIPsql", "RELEASECODE");
-            if (strver32 == null)
+            if (release == null)
+                release = Win32Registry.GetRegKey32(Win32RegHive.LocalMachine, "SOFTWARE\\TelraNo\\TRIPsql", "RELEASECODE");
+            if (release == null)
+                release = Win32Registry.GetRegKey64(Win32RegHive.LocalMachine, "SOFTWARE\\TelraNo\\TRIPsql", "RELEASECODE");
+            if (release == null)
                 return 0;
             // A value that is present but unparsable still counts as installed, so OnBeforeInstall
             // refuses to go on.
-            if (!Int32.TryParse(strver32, out ver32))
-                ver32 = 1;
-            return ver32;
+            if (!Int32.TryParse(release, out releasecode))
+                releasecode = 1;
+            return releasecode;
         }
 
         private void CopyFile(String sourcefile, String destfile)
@@ -337,7 +337,7 @@ namespace Bramezo.Trip.TripSql.Install
         /// </summary>
         public override void Rollback(System.Collections.IDictionary savedState)
         {
-            uint uipart;
+            uint releasecode;
 
             String release;
             
@@ -364,8 +364,8 @@ namespace Bramezo.Trip.TripSql.Install
                         release = savedState["RELEASECODE_32"].ToString();
                         // Values that parse as unsigned integers go back as DWORDs; anything else
                         // is stored as a string.
-                        if (UInt32.TryParse(release, out uipart))
-                            Win32Registry.SetRegKey32(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", true, "RELEASECODE", uipart);
+                        if (UInt32.TryParse(release, out releasecode))
+                            Win32Registry.SetRegKey32(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", true, "RELEASECODE", releasecode);
                         else
                             Win32Registry.SetRegKey32(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", true, "RELEASECODE", release);
                         ErrorLog.AddInfo(@"Restored 32-bit registry key values");
@@ -373,8 +373,8 @@ namespace Bramezo.Trip.TripSql.Install
                     if (savedState.Contains("RELEASECODE_64"))
                     {
                         release = savedState["RELEASECODE_64"].ToString();
-                        if (UInt32.TryParse(release, out uipart))
-                            Win32Registry.SetRegKey64(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", true, "RELEASECODE", uipart);
+                        if (UInt32.TryParse(release, out releasecode))
+                            Win32Registry.SetRegKey64(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", true, "RELEASECODE", releasecode);
                         else
                             Win32Registry.SetRegKey64(Win32RegHive.LocalMachine, "SOFTWARE\\Bramezo\\TRIPsql", true, "RELEASECODE", release);
                         ErrorLog.AddInfo(@"Restored 64-bit registry key values");
@@ -403,8 +403,8 @@ namespace Bramezo.Trip.TripSql.Install
                         if (release != null && release.Length > 0)
                         {
                             key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Bramezo\\TRIPsql");
-                            if (UInt32.TryParse(release, out uipart))
-                                key.SetValue("RELEASECODE", uipart, RegistryValueKind.DWord);
+                            if (UInt32.TryParse(release, out releasecode))
+                                key.SetValue("RELEASECODE", releasecode, RegistryValueKind.DWord);
                             else
                                 key.SetValue("RELEASECODE", release);
                             key.Close();

@@ -413,16 +413,16 @@ namespace Bramezo.Trip.Ado.Sql
 					else
 						pname = string.Format("@{0}", param.ParameterName); 
 
-					string csq = mask.ToString();
+					string maskedCmd = mask.ToString();
 					// A marker ends where the name ends, so @id is not found inside @id2.
-					Match marker = Regex.Match(csq, Regex.Escape(pname) + @"(?!\w)");
+					Match marker = Regex.Match(maskedCmd, Regex.Escape(pname) + @"(?!\w)");
 
 					int index = -1;
 					if (marker.Success) 
 					{
 						ParamReplace(sb, mask, pname, param.DbType, marker.Index, param.Value);
 					}
-					else if ((index = csq.IndexOf('?')) >= 0) 
+					else if ((index = maskedCmd.IndexOf('?')) >= 0) 
 					{
 						ParamReplace(sb, mask, "?", param.DbType, index, param.Value);
 					}

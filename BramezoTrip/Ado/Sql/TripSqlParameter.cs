@@ -21,11 +21,7 @@ namespace Bramezo.Trip.Ado.Sql
 		bool m_fNullable = true;
 		string m_strParamName = "";
 		string m_strSourceColumn = "";
-		/// <summary>
-		/// SourceColumnNullMapping shares the nullable flag with IsNullable, so setting one changes
-		/// the other.
-		/// </summary>
-		DataRowVersion m_strSourceVersion = DataRowVersion.Current;
+		DataRowVersion m_sourceVersion = DataRowVersion.Current;
 		int m_nSize = 255;
 		byte m_precision = 20;
 		byte m_scale = 2;
@@ -79,7 +75,7 @@ namespace Bramezo.Trip.Ado.Sql
 			m_precision = precision;
 			m_scale = scale;
 			m_strSourceColumn = sourceColumn;
-			m_strSourceVersion = sourceVersion;
+			m_sourceVersion = sourceVersion;
 			// Assigned to the field, not Value, so the supplied tripType is kept while DbType is
 			// still inferred from the value.
 			m_value = value;
@@ -129,6 +125,10 @@ namespace Bramezo.Trip.Ado.Sql
 			set { m_strSourceColumn = value; }
 		}
 
+		/// <summary>
+		/// SourceColumnNullMapping shares the nullable flag with IsNullable, so setting one changes
+		/// the other.
+		/// </summary>
 		public override bool SourceColumnNullMapping
 		{
 			get { return m_fNullable; }
@@ -137,8 +137,8 @@ namespace Bramezo.Trip.Ado.Sql
 
 		public override DataRowVersion SourceVersion
 		{
-			get { return m_strSourceVersion; }
-			set { m_strSourceVersion = value; }
+			get { return m_sourceVersion; }
+			set { m_sourceVersion = value; }
 		}
 
 		public override object Value

@@ -46,7 +46,7 @@ namespace Bramezo.Trip.Sqlengine.Api
 
 			return TripSqlResult.CreateInstance(m_api, fd);
 		}
-		public TripSqlResult getObject(String strFetchKey)
+		public TripSqlResult GetObject(String strFetchKey)
 		{
 			char EOLChar = '\0';
 
@@ -136,7 +136,7 @@ namespace Bramezo.Trip.Sqlengine.Api
 		public Object GetValue(TripSqlConnection conn)
 		{
 			TripSqlApi api = conn.Api;
-			TripSqlResult result = api.getObject(Key);
+			TripSqlResult result = api.GetObject(Key);
 
 			if (!result.Succeeded)
 			{
