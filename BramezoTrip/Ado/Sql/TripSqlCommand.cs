@@ -70,7 +70,7 @@ namespace Bramezo.Trip.Ado.Sql
 
 		[Editor("Microsoft.VSDesigner.Data.SQL.Design.SqlCommandTextEditor, Microsoft.VSDesigner, Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
 		[DefaultValue("")]
-		[RefreshProperties(System.ComponentModel.RefreshProperties.All)]
+		[RefreshProperties(RefreshProperties.All)]
 		public override string CommandText 
 		{
 			get {
@@ -107,7 +107,7 @@ namespace Bramezo.Trip.Ado.Sql
 
 		protected override DbParameter CreateDbParameter() 
 		{
-			return (DbParameter)new TripSqlParameter();
+			return new TripSqlParameter();
 		}
 
 		[Editor("Microsoft.VSDesigner.Data.Design.DbConnectionEditor, Microsoft.VSDesigner, Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
@@ -118,19 +118,7 @@ namespace Bramezo.Trip.Ado.Sql
 				return m_connection;
 			}
 			set {
-			    if (value != null)
-				{
-					if (value != null) {
-						m_connection = value;
-					}
-					else {
-						throw new TripAdoException("Invalid DbConnection implementation for TripSqlCommand: " +
-							value.GetType().FullName);
-					}
-				}
-				else {
-					m_connection = null;
-				}
+				m_connection = value;
 			}
 		}
 
@@ -165,12 +153,7 @@ namespace Bramezo.Trip.Ado.Sql
 				return m_txn;
 			}
 			set {
-			    if (value != null && value is TripSqlTransaction) {
-					m_txn = (TripSqlTransaction)value;
-				}
-				else {
-					m_txn = null;
-				}
+				m_txn = value as TripSqlTransaction;
 			}
 		}
 
@@ -267,7 +250,7 @@ namespace Bramezo.Trip.Ado.Sql
 				if (rp.ResultSet.RowCount > 0)
 					o = rp.ResultSet[0, 0];
 
-				if (o != null && o is FetchKey)
+				if (o is FetchKey)
 				{
 					o = ((FetchKey)o).GetValue(m_connection);
 				}
@@ -312,7 +295,7 @@ namespace Bramezo.Trip.Ado.Sql
 			return string.Format("'{0}'", EscapeLiteral(value));
 		}
  
-		private void ParamReplace(System.Text.StringBuilder sb, System.Text.StringBuilder mask, string replaceThis, DbType dbType, int index, object replacement)
+		private void ParamReplace(StringBuilder sb, StringBuilder mask, string replaceThis, DbType dbType, int index, object replacement)
 		{
 			string str;
 
@@ -397,7 +380,7 @@ namespace Bramezo.Trip.Ado.Sql
 		
 		private void DoPrepare() 
 		{
-			StringBuilder sb = new System.Text.StringBuilder();
+			StringBuilder sb = new StringBuilder();
 			sb.Append(m_strCmdText);
 			StringBuilder mask = new StringBuilder(m_strCmdText);
 

@@ -4,6 +4,7 @@ using System.Data;
 using System.Text;
 using System.Xml;
 using Bramezo.Trip.Ado;
+using Bramezo.Trip.Ado.Sql;
 
 namespace Bramezo.Trip.Sqlengine.Api {
 	/// <summary>
@@ -20,26 +21,26 @@ namespace Bramezo.Trip.Sqlengine.Api {
 		private string					m_sql = "";
 		private TripAdoException		m_fault = null;
 		private string					m_strSuccessMsg = "";
-		private Bramezo.Trip.Ado.Sql.TripSqlParameter		m_property = null;
+		private TripSqlParameter		m_property = null;
 		private	TripSqlResultSet		m_resultSet = null;
-		private System.Data.CommandBehavior	m_behavior = CommandBehavior.Default;
-		private System.Text.Encoding		m_enc;
+		private CommandBehavior	m_behavior = CommandBehavior.Default;
+		private Encoding		m_enc;
 
-		public ResultParser(Bramezo.Trip.Ado.Sql.TripSqlConnection conn, string statement, TripSqlResult sqlResult, System.Data.CommandBehavior behavior)
+		public ResultParser(TripSqlConnection conn, string statement, TripSqlResult sqlResult, CommandBehavior behavior)
 		{
 			m_enc = conn.GetEncoding();
 			m_behavior = behavior;
 			Parse(statement, sqlResult);
 		}
 
-		public ResultParser(Bramezo.Trip.Ado.Sql.TripSqlConnection conn, TripSqlResult sqlResult, TripSqlResultSet existingSet)
+		public ResultParser(TripSqlConnection conn, TripSqlResult sqlResult, TripSqlResultSet existingSet)
 		{
 			m_enc = conn.GetEncoding();
 			m_behavior = CommandBehavior.Default;
 			Parse(existingSet, sqlResult);
 		}
 
-		public ResultParser(Bramezo.Trip.Ado.Sql.TripSqlConnection conn)
+		public ResultParser(TripSqlConnection conn)
 		{
 			m_enc = conn.GetEncoding();
 			InitBlock();
@@ -196,7 +197,7 @@ namespace Bramezo.Trip.Sqlengine.Api {
 							// index; a missing or non-numeric ID throws.
 							int i = Int32.Parse(reader.GetAttribute("ID")) - 1;
 							colName = reader.GetAttribute("columnName");
-							Bramezo.Trip.Ado.Sql.TripSqlType type = Bramezo.Trip.Ado.Sql.TripSqlType.Null;
+							TripSqlType type = TripSqlType.Null;
 							int maxLen = 255;
 							bool nullable = true;
 							bool primaryKey = false;
@@ -210,21 +211,21 @@ namespace Bramezo.Trip.Sqlengine.Api {
 							// VarChar.
 							if ((attrVal = reader.GetAttribute("columnType")) != null) {
 								if (attrVal.Equals("INTEGER"))
-									type = Bramezo.Trip.Ado.Sql.TripSqlType.Int;
+									type = TripSqlType.Int;
 								else if (attrVal.Equals("NUMERIC"))
-									type = Bramezo.Trip.Ado.Sql.TripSqlType.Float;
+									type = TripSqlType.Float;
 								else if (attrVal.Equals("DATE"))
-									type = Bramezo.Trip.Ado.Sql.TripSqlType.Date;
+									type = TripSqlType.Date;
 								else if (attrVal.Equals("TIME"))
-									type = Bramezo.Trip.Ado.Sql.TripSqlType.Time;
+									type = TripSqlType.Time;
 								else if (attrVal.Equals("LONG VARCHAR"))
-									type = Bramezo.Trip.Ado.Sql.TripSqlType.LongVarChar;
+									type = TripSqlType.LongVarChar;
 								else if (attrVal.Equals("LONG VARBINARY"))
-									type = Bramezo.Trip.Ado.Sql.TripSqlType.LongVarBinary;
+									type = TripSqlType.LongVarBinary;
 								else
-									type = Bramezo.Trip.Ado.Sql.TripSqlType.VarChar;
+									type = TripSqlType.VarChar;
 							} else {
-								type = Bramezo.Trip.Ado.Sql.TripSqlType.VarChar;
+								type = TripSqlType.VarChar;
 							}
 
 							if ((attrVal = reader.GetAttribute("isNullable")) != null) {
@@ -286,7 +287,7 @@ namespace Bramezo.Trip.Sqlengine.Api {
 							// fills cell [2, 1].
 							if (nullInd) {
 								// ColumnIndex is 0-based, ID in the XML is 1-based.
-								m_resultSet.FillCell(curRowNum - 1, curCol - 1, System.DBNull.Value, dataSize, false);
+								m_resultSet.FillCell(curRowNum - 1, curCol - 1, DBNull.Value, dataSize, false);
 							} else if (reader.IsEmptyElement && attrFetchKey != null) {
 								// An empty column carrying a fetchKey holds a deferred
 								// large-object value; the key keeps the column's declared type and
@@ -312,7 +313,7 @@ namespace Bramezo.Trip.Sqlengine.Api {
 							case EParseState.FSM_IN_FAULT:
 								state = EParseState.FSM_NONE;
 								m_type = EResultType.RST_FAULT;
-								m_fault = new Ado.Sql.TripSqlException(iFaultCode, strFaultContext, strFaultSource, strFaultString);
+								m_fault = new TripSqlException(iFaultCode, strFaultContext, strFaultSource, strFaultString);
 								break;
 							case EParseState.FSM_IN_SUCCESS:
 								state = EParseState.FSM_NONE;
@@ -321,7 +322,7 @@ namespace Bramezo.Trip.Sqlengine.Api {
 							case EParseState.FSM_IN_PROPERTY:
 								state = EParseState.FSM_NONE;
 								m_type = EResultType.RST_PROPERTY;
-								m_property = new Ado.Sql.TripSqlParameter(strPropName, (object) strPropValue);
+								m_property = new TripSqlParameter(strPropName, strPropValue);
 								break;
 							case EParseState.FSM_IN_RESULTSET:
 								state = EParseState.FSM_NONE;
@@ -362,11 +363,11 @@ namespace Bramezo.Trip.Sqlengine.Api {
 									object	cell = m_resultSet[curRowNum - 1, curCol - 1];
 									if (cell != null && cell is string) {
 										switch (m_resultSet.GetColumnInfo(curCol - 1).tripSqlType) {
-											case Ado.Sql.TripSqlType.LongVarBinary:
-												cell = System.Convert.FromBase64String((string) cell);
+											case TripSqlType.LongVarBinary:
+												cell = Convert.FromBase64String((string) cell);
 												break;
-											case Ado.Sql.TripSqlType.LongVarChar:
-												byte[]	bin = System.Convert.FromBase64String((string) cell);
+											case TripSqlType.LongVarChar:
+												byte[]	bin = Convert.FromBase64String((string) cell);
 												cell = new string(m_enc.GetChars(bin));
 												break;
 										}
@@ -398,8 +399,7 @@ namespace Bramezo.Trip.Sqlengine.Api {
 							case EParseState.FSM_IN_RS_DATA_ROW_COLUMN:
 								// Whitespace-only text between child elements is not stored, but
 								// non-blank text is stored untrimmed.
-								string	temp = reader.Value.Trim();
-								if (temp.Length > 0) {
+								if (reader.Value.Trim().Length > 0) {
 									m_resultSet.FillCell(curRowNum - 1, curCol - 1, reader.Value, dataSize, true);
 								}
 								break;

@@ -140,17 +140,17 @@ namespace Bramezo.Trip.Sqlengine.Api
 
 			if (!result.Succeeded)
 			{
-				throw new Bramezo.Trip.Ado.TripAdoException("Unable to fetch object " + m_key + ". " + result.ReturnMsg);
+				throw new TripAdoException("Unable to fetch object " + m_key + ". " + result.ReturnMsg);
 			}
 			else if (!result.IsDataObject)
 			{
-				throw new Bramezo.Trip.Ado.TripAdoException("Unexpected result from GETOBJECT request: not an object.");
+				throw new TripAdoException("Unexpected result from GETOBJECT request: not an object.");
 			}
 			else
 			{
 				if (m_type == TripSqlType.LongVarBinary)
 				{
-					System.Text.Encoding enc = conn.GetEncoding();
+					Encoding enc = conn.GetEncoding();
 					// Binary objects always arrive as base64 text, which is decoded back to raw
 					// bytes.
 					var tmparr = enc.GetChars(result.DataObject);
@@ -158,7 +158,7 @@ namespace Bramezo.Trip.Sqlengine.Api
 				}
 				else if (m_type == TripSqlType.LongVarChar)
 				{
-					System.Text.Encoding enc = conn.GetEncoding();
+					Encoding enc = conn.GetEncoding();
 					// Text marked base64 is decoded twice: base64 to bytes, then those bytes to
 					// chars in the connection encoding.
 					if (m_encoding.Equals("base64"))
@@ -172,7 +172,7 @@ namespace Bramezo.Trip.Sqlengine.Api
 				else
 				{
 					// Only LongVarBinary and LongVarChar can be fetched this way.
-					throw new Bramezo.Trip.Ado.TripAdoException("Unsupported type for delay-loaded objects (" + m_type.ToString() + ")");
+					throw new TripAdoException("Unsupported type for delay-loaded objects (" + m_type.ToString() + ")");
 				}
 			}
 		}
