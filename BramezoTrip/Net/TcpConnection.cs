@@ -16,10 +16,7 @@ namespace Bramezo.Trip.Net {
 		public bool IsConnected
 		{
 			get { 
-				if (m_sock == null)
-					return false;
-				else
-					return true;
+				return m_sock != null;
 			}
 		}
 		#endregion Public attributes
@@ -62,8 +59,8 @@ namespace Bramezo.Trip.Net {
 
 			// read 4 bytes for length
 			byte[] lenBuf = new byte[10];
-			BinaryReader reader = new BinaryReader(m_sock.GetStream());
-			int bytesRead = ReadInput(reader.BaseStream, ref lenBuf, 0, sizeof(int));
+			Stream stream = m_sock.GetStream();
+			int bytesRead = ReadInput(stream, lenBuf, 0, sizeof(int));
 			int length = NetworkPacket.DecodeIntFromByte(lenBuf, 0);
 
 			// read the actual packet
@@ -75,19 +72,17 @@ namespace Bramezo.Trip.Net {
 			length -= sizeof(int);
 			byte[] buffer = new byte[length];
 			pkg.BufferSize = length;
-			int total = 0;
 			int need = length;
-			bytesRead = ReadInput(reader.BaseStream, ref buffer, 0, length);
+			bytesRead = ReadInput(stream, buffer, 0, length);
 
 			while ((bytesRead > 0) && (need > 0)) 
 			{
-				total += bytesRead;
 				need -= bytesRead;
 				pkg.Append(buffer, bytesRead);
 
 				if (need > 0)
 				{
-					bytesRead = ReadInput(reader.BaseStream, ref buffer, 0, need);
+					bytesRead = ReadInput(stream, buffer, 0, need);
 				}
 			}
 			return pkg;
@@ -95,7 +90,7 @@ namespace Bramezo.Trip.Net {
 
 		// Helper method for reading
 		protected internal static int ReadInput(Stream sourceStream, 
-			           ref byte[] target, int start, int count)
+			           byte[] target, int start, int count)
 		{
 			// Returns 0 if there is nothing to read into.
 			// Returns -1 at the end of the stream.
@@ -105,19 +100,13 @@ namespace Bramezo.Trip.Net {
 				return 0;  
 			}
 
-			byte [] receiveData = new byte [target.Length];
-			int bytes = sourceStream.Read (receiveData, start, count);
+			int bytes = sourceStream.Read (target, start, count);
 		            
 			if (bytes == 0)
 			{
 				return -1;
 			}
 
-			for (int i = start; i < start + bytes; i++)
-			{
-				target [i] = receiveData [i];  
-			}
-		            
 			return bytes;
 		}
 

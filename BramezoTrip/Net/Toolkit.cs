@@ -115,13 +115,12 @@ namespace Bramezo.Trip.Net {
 			bool again;
 			NetworkPacket res;
 			string operation = "";
-			NetworkPacket req = null;
+			NetworkPacket req = pkg;
 			int recvCmdNum = 0;
 
 			// Process pkg content. If we get an OPERATION_PENDING in normal
 			// mode, we need to issue another request until the status
 			// is different.
-			req = pkg;
 			do 
 			{
 				again = false;
@@ -416,10 +415,7 @@ namespace Bramezo.Trip.Net {
 					{
 						lookedUpSymbol = pkg.DecodeString();
 
-						if (m_symbols.ContainsKey(strippedSym))
-							m_symbols[strippedSym] = lookedUpSymbol;
-						else
-							m_symbols[strippedSym] = lookedUpSymbol;
+						m_symbols[strippedSym] = lookedUpSymbol;
 					} 
 					catch (Exception exception)
 					{
