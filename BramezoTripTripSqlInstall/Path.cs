@@ -128,9 +128,10 @@ namespace Bramezo.Trip.TripSql.Install
                 }
             }
             if (anythingremoved)
-                m_strPath = String.Join(";" , m_pathList.ToArray());
-            if (anythingremoved)
-                m_modified = anythingremoved;
+            {
+                m_strPath = String.Join(";", m_pathList.ToArray());
+                m_modified = true;
+            }
             return anythingremoved;
         }
 

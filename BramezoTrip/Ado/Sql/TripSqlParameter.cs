@@ -39,11 +39,7 @@ namespace Bramezo.Trip.Ado.Sql
 		public TripSqlParameter(string parameterName, object value)
 		{
 			m_strParamName = parameterName;
-			// Assigning through Value already infers both types, so the two lines after it repeat
-			// that work with the same result.
 			Value = value;
-			m_dbType = _inferDbType(value);
-			m_tripType = _inferTripType(value);
 		}
 
 		public TripSqlParameter(string parameterName, TripSqlType tripType, int size)
